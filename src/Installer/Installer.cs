@@ -64,6 +64,8 @@ namespace GlassInstaller {
     }
   }
 
+  enum Mode { Install, Update, Remove }
+
   // All the work against one device; reports back through changed.
   class Job {
     public readonly Device Dev;

@@ -22,6 +22,9 @@ internal sealed class Device
     public string Ip = "", Name = "", Maker = "", Model = "", Os = "", Reason = "", GlassName = "";
 }
 
+// Reihenfolge = Sortierung der Liste: bereite Fernseher zuerst.
+internal enum Kind { Ready, Unauthorized, NeedsAdb, TooOld, Unsupported }
+
 internal static class Scanner
 {
     static readonly string[] AndroidMakers =
