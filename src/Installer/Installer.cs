@@ -150,7 +150,7 @@ namespace GlassInstaller {
       if (!Dev.Usb) Adb.Run("connect " + S, 8000);
       string state = Adb.Run("-s " + S + " get-state", 8000).Out;
       if (state.Contains("unauthorized")) throw new Exception("Der Fernseher hat diesen PC noch nicht zugelassen. Bitte am Fernseher „Zulassen“ wählen.");
-      if (!state.Contains("device")) throw new Exception("Keine Verbindung zum Fernseher. Ist er an und ADB-Debugging eingeschaltet?");
+      if (state != "device") throw new Exception("Keine Verbindung zum Fernseher. Ist er an und ADB-Debugging eingeschaltet?");
       // Wake the TV.
       Sh("input keyevent 224");
     }
@@ -224,7 +224,7 @@ namespace GlassInstaller {
           using (var wc = new WebClient()) {
             wc.DownloadProgressChanged += (s, e) => p(e.ProgressPercentage / 200.0);
             var task = wc.DownloadFileTaskAsync("https://f-droid.org/repo/dnsfilter.android_1506103.apk", cache + ".part");
-            while (!task.Wait(200)) { if (Cancel.IsCancellationRequested) { wc.CancelAsync(); Cancel.Token.ThrowIfCancellationRequested(); } }
+            while (System.Threading.Tasks.Task.WaitAny(new[] { task }, 200) < 0) { if (Cancel.IsCancellationRequested) { wc.CancelAsync(); Cancel.Token.ThrowIfCancellationRequested(); } }
             if (task.IsFaulted) throw new Exception("Werbefilter konnte nicht geladen werden (keine Internetverbindung?).");
           }
           if (Hash(cache + ".part") != AdFilterSha) { File.Delete(cache + ".part"); throw new Exception("Werbefilter-Download ist beschädigt, nicht installiert."); }

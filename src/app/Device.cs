@@ -90,7 +90,7 @@ internal static class Scanner
             if (string.IsNullOrEmpty(d.Name)) d.Name = "Android-Gerät";
             return;
         }
-        if (!state.Contains("device"))
+        if (state != "device")
         {
             d.Serial = null;
             Classify(d);
