@@ -24,7 +24,8 @@ internal static class AdbStub
             case "devices":
                 Console.WriteLine("List of devices attached");
                 var serials = Directory.GetDirectories(Tvs).Select(Path.GetFileName).Select(n => IsIp(n) ? n + ":5555" : n);
-                foreach (var s in serials.Where(s => State(s) != null)) Console.WriteLine(s + "\t" + State(s));
+                foreach (var s in serials)
+                    if (State(s) is string st) Console.WriteLine(s + "\t" + st);
                 return 0;
             case "connect" when a.Length > 1:
                 var ip = a[1].Split(':')[0];
@@ -56,7 +57,7 @@ internal static class AdbStub
         using (var r = new StreamReader(typeof(AdbStub).Assembly.GetManifestResourceStream("tv.sh"))) script = r.ReadToEnd();
         var psi = new ProcessStartInfo("/bin/sh", "-c " + Quote(script + "\n" + line))
         {
-            UseShellExecute = false, WorkingDirectory = Path.Combine(Tvs, serial.Split(':')[0]),
+            UseShellExecute = false, WorkingDirectory = Dir(serial),
         };
         using var p = Process.Start(psi);
         p.WaitForExit();
@@ -66,12 +67,14 @@ internal static class AdbStub
     // "device", "unauthorized", or null where adb has no such TV (a network TV only after connect).
     static string State(string serial)
     {
-        var dir = Path.Combine(Tvs, serial.Split(':')[0]);
+        var dir = Dir(serial);
         bool net = serial.Contains(":");
         if (!Directory.Exists(dir) || IsIp(Path.GetFileName(dir)) != net) return null;
         if (net && !File.Exists(Path.Combine(dir, "connected"))) return null;
         return File.Exists(Path.Combine(dir, "unauthorized")) ? "unauthorized" : "device";
     }
+
+    static string Dir(string serial) => Path.Combine(Tvs, serial.Split(':')[0]);
 
     static bool IsIp(string s) => s.Count(c => c == '.') == 3 && IPAddress.TryParse(s, out _);
 
