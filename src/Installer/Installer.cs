@@ -18,8 +18,8 @@ namespace GlassInstaller {
       Home = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lucent Installer")).FullName;
       try { Unpack(); } catch (Exception e) { MessageBox.Show("Die Dateien des Installers konnten nicht entpackt werden:\n" + e.Message, "Lucent Installer", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
       AppDomain.CurrentDomain.AssemblyResolve += (s, e) => { string p = Path.Combine(Payload, new AssemblyName(e.Name).Name + ".dll"); return File.Exists(p) ? Assembly.LoadFrom(p) : null; };
-      var a = Environment.GetCommandLineArgs();
-      if (a.Length >= 3 && a[1].StartsWith("--")) Environment.Exit(Headless(a[1].Substring(2), a[2]));
+      var args = Environment.GetCommandLineArgs();
+      if (args.Length >= 3 && args[1].StartsWith("--")) Environment.Exit(Headless(args[1].Substring(2), args[2]));
       Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
       Open();
     }
@@ -27,16 +27,16 @@ namespace GlassInstaller {
     // Headless: runs one job from the command line and logs its progress.
     static int Headless(string what, string ip) {
       string log = Path.Combine(Home, "installer.log");
-      Action<string> t = (m) => File.AppendAllText(log, DateTime.Now.ToString("s") + " " + m + Environment.NewLine);
+      Action<string> write = (m) => File.AppendAllText(log, DateTime.Now.ToString("s") + " " + m + Environment.NewLine);
       Adb.Run("start-server", 20000);
       var d = Scanner.Manual(ip);
-      t("headless " + what + " " + ip + ": " + d.Name + " " + d.Kind + " glass=" + d.GlassCode);
-      if (d.Kind != Kind.Ready) { t("not ready: " + d.Reason); return 2; }
+      write("headless " + what + " " + ip + ": " + d.Name + " " + d.Kind + " glass=" + d.GlassCode);
+      if (d.Kind != Kind.Ready) { write("not ready: " + d.Reason); return 2; }
       var mode = what == "update" ? Mode.Update : what == "remove" ? Mode.Remove : Mode.Install;
       Job job = null; string last = "";
-      job = new Job(d, mode, true, false, () => { var l = string.Format("{0}/{1} {2} {3:P0} left={4}s", job.StepNo, job.StepCount, job.Step, job.Progress, job.SecondsLeft); if (l != last) { last = l; t(l); } });
+      job = new Job(d, mode, true, false, () => { var l = string.Format("{0}/{1} {2} {3:P0} left={4}s", job.StepNo, job.StepCount, job.Step, job.Progress, job.SecondsLeft); if (l != last) { last = l; write(l); } });
       job.Run();
-      t((job.Done ? "DONE " : "FAILED ") + job.Message);
+      write((job.Done ? "DONE " : "FAILED ") + job.Message);
       return job.Done ? 0 : 1;
     }
 
@@ -136,19 +136,19 @@ namespace GlassInstaller {
     static void Log(string s) { try { File.AppendAllText(Path.Combine(Program.Home, "installer.log"), DateTime.Now.ToString("s") + " " + s + Environment.NewLine); } catch { } }
 
     // ---- steps ----
-    string S { get { return Dev.Serial; } }
+    string Serial { get { return Dev.Serial; } }
     const string Media = "/sdcard/Android/media/tv.glasshome";
 
     string Sh(string cmd, int timeout = 30000) {
       Cancel.Token.ThrowIfCancellationRequested();
-      var r = Adb.Run("-s " + S + " shell \"" + cmd.Replace("\"", "\\\"") + "\"", timeout, null, Cancel.Token);
-      Log("[" + S + "] $ " + cmd + "\n" + r.Out);
+      var r = Adb.Run("-s " + Serial + " shell \"" + cmd.Replace("\"", "\\\"") + "\"", timeout, null, Cancel.Token);
+      Log("[" + Serial + "] $ " + cmd + "\n" + r.Out);
       return r.Out.Trim();
     }
 
     void Check(Action<double> p) {
-      if (!Dev.Usb) Adb.Run("connect " + S, 8000);
-      string state = Adb.Run("-s " + S + " get-state", 8000).Out;
+      if (!Dev.Usb) Adb.Run("connect " + Serial, 8000);
+      string state = Adb.Run("-s " + Serial + " get-state", 8000).Out;
       if (state.Contains("unauthorized")) throw new Exception("Der Fernseher hat diesen PC noch nicht zugelassen. Bitte am Fernseher „Zulassen“ wählen.");
       if (state != "device") throw new Exception("Keine Verbindung zum Fernseher. Ist er an und ADB-Debugging eingeschaltet?");
       // Wake the TV.
@@ -171,12 +171,12 @@ namespace GlassInstaller {
       if (todo.Count > 0) {
         // adb closes between commands, so a batch has to be one shell line. Ours have no quotes.
         var cmd = string.Join("; ", todo.Select(x => "pm disable-user --user 0 " + x + " >/dev/null 2>&1 && echo ok:" + x));
-        Adb.Run("-s " + S + " shell \"" + cmd + "\"", 120000, line => { if (line.StartsWith("ok:")) { lock (done) done.Add(line.Substring(3).Trim()); p((double)done.Count / todo.Count); } }, Cancel.Token);
+        Adb.Run("-s " + Serial + " shell \"" + cmd + "\"", 120000, line => { if (line.StartsWith("ok:")) { lock (done) done.Add(line.Substring(3).Trim()); p((double)done.Count / todo.Count); } }, Cancel.Token);
       }
-      string h = Path.Combine(Path.GetTempPath(), "glass-disabled.txt");
-      File.WriteAllLines(h, done);
-      Adb.Run("-s " + S + " shell mkdir -p " + Media + ".backup", 8000);
-      Adb.Run("-s " + S + " push \"" + h + "\" " + Media + ".backup/disabled.txt", 15000);
+      string f = Path.Combine(Path.GetTempPath(), "glass-disabled.txt");
+      File.WriteAllLines(f, done);
+      Adb.Run("-s " + Serial + " shell mkdir -p " + Media + ".backup", 8000);
+      Adb.Run("-s " + Serial + " push \"" + f + "\" " + Media + ".backup/disabled.txt", 15000);
       Sh("cmd appops set com.amazon.tv.launcher RUN_IN_BACKGROUND ignore; cmd appops set com.amazon.tv.launcher RUN_ANY_IN_BACKGROUND ignore");
     }
 
@@ -185,9 +185,9 @@ namespace GlassInstaller {
       // Without a marker whole stretches of the run produced no output at all, which looks exactly like a freeze.
       var pulse = new Thread(() => { for (int i = 1; i < 30 && !finishedApk; i++) { Thread.Sleep(700); if (!finishedApk) p(Math.Min(0.92, i / 30.0)); } }); pulse.IsBackground = true;
       finishedApk = false; pulse.Start();
-      var r = Adb.Run("-s " + S + " install -r -g \"" + apk + "\"", 180000, null, Cancel.Token);
+      var r = Adb.Run("-s " + Serial + " install -r -g \"" + apk + "\"", 180000, null, Cancel.Token);
       finishedApk = true;
-      Log("[" + S + "] install: " + r.Out);
+      Log("[" + Serial + "] install: " + r.Out);
       if (r.Out.Contains("INSTALL_FAILED_UPDATE_INCOMPATIBLE")) throw new Exception("Auf dem Fernseher ist eine Lucent-Version mit anderem Schlüssel. Erst „Entfernen“, dann neu installieren.");
       if (r.Out.Contains("INSTALL_FAILED_VERSION_DOWNGRADE")) throw new Exception("Auf dem Fernseher ist schon eine neuere Lucent-Version.");
       if (!r.Out.Contains("Success")) throw new Exception("Installation fehlgeschlagen: " + (r.Out.Split('\n').LastOrDefault()));
@@ -200,10 +200,10 @@ namespace GlassInstaller {
       var apps = File.ReadAllLines(Path.Combine(Program.Payload, "apps.txt")).Select(l => l.Trim()).Where(installed.Contains).ToList();
       if (apps.Count > 0) {
         var f = Path.Combine(Path.GetTempPath(), "glass-apps.txt"); File.WriteAllText(f, string.Join("\n", apps) + "\n");
-        Adb.Run("-s " + S + " push \"" + f + "\" " + Media + "/apps.txt", 15000);
+        Adb.Run("-s " + Serial + " push \"" + f + "\" " + Media + "/apps.txt", 15000);
       }
       var wp = Directory.GetFiles(Path.Combine(Program.Payload, "wallpapers"));
-      for (int i = 0; i < wp.Length; i++) { Adb.Run("-s " + S + " push \"" + wp[i] + "\" " + Media + "/wallpapers/" + Path.GetFileName(wp[i]), 30000, null, Cancel.Token); p((double)(i + 1) / wp.Length); }
+      for (int i = 0; i < wp.Length; i++) { Adb.Run("-s " + Serial + " push \"" + wp[i] + "\" " + Media + "/wallpapers/" + Path.GetFileName(wp[i]), 30000, null, Cancel.Token); p((double)(i + 1) / wp.Length); }
     }
 
     void Permissions(Action<double> p) {
@@ -230,9 +230,9 @@ namespace GlassInstaller {
           if (Hash(cache + ".part") != AdFilterSha) { File.Delete(cache + ".part"); throw new Exception("Werbefilter-Download ist beschädigt, nicht installiert."); }
           File.Copy(cache + ".part", cache, true); File.Delete(cache + ".part");
         }
-        var r = Adb.Run("-s " + S + " install -r \"" + cache + "\"", 120000, null, Cancel.Token);
+        var r = Adb.Run("-s " + Serial + " install -r \"" + cache + "\"", 120000, null, Cancel.Token);
         if (!r.Out.Contains("Success")) throw new Exception("Werbefilter konnte nicht installiert werden.");
-        Adb.Run("-s " + S + " shell mkdir -p " + Media + ".backup", 8000);
+        Adb.Run("-s " + Serial + " shell mkdir -p " + Media + ".backup", 8000);
         Sh("echo 1 > " + Media + ".backup/filter-by-glass");
       }
       p(0.7);
@@ -252,12 +252,12 @@ namespace GlassInstaller {
       var was = Sh("cat " + Media + ".backup/disabled.txt 2>/dev/null").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
       for (int i = 0; i < was.Count; i++) { Sh("pm enable " + was[i]); p((double)(i + 1) / was.Count); }
       if (Dev.FireOs) Sh("cmd appops set com.amazon.tv.launcher RUN_IN_BACKGROUND allow; cmd appops set com.amazon.tv.launcher RUN_ANY_IN_BACKGROUND allow");
-      if (Sh("cat " + Media + ".backup/filter-by-glass 2>/dev/null") == "1") { Sh("settings delete secure always_on_vpn_app"); Adb.Run("-s " + S + " uninstall dnsfilter.android", 30000); }
+      if (Sh("cat " + Media + ".backup/filter-by-glass 2>/dev/null") == "1") { Sh("settings delete secure always_on_vpn_app"); Adb.Run("-s " + Serial + " uninstall dnsfilter.android", 30000); }
     }
 
     void Uninstall(Action<double> p) {
       Sh("settings delete secure enabled_accessibility_services");
-      Adb.Run("-s " + S + " uninstall tv.glasshome", 60000, null, Cancel.Token);
+      Adb.Run("-s " + Serial + " uninstall tv.glasshome", 60000, null, Cancel.Token);
       Sh("rm -rf " + Media + ".backup");
       Sh("input keyevent 3");
       p(1);
