@@ -87,10 +87,10 @@ namespace GlassInstaller {
     }
 
     // Each step has a weight; progress is reported within the current step.
-    List<(string, double, Action<Action<double>>)> steps;
+    List<(string Name, double Weight, Action<Action<double>> Work)> steps;
     double total, before;
     void Report(double inStep) {
-      double w = steps[StepNo - 1].Item2;
+      double w = steps[StepNo - 1].Weight;
       double inSteps = before + w * Math.Max(0, Math.Min(1, inStep));
       Progress = Math.Min(0.99, inSteps / total);
       double elapsed = clock.Elapsed.TotalSeconds;
@@ -100,7 +100,7 @@ namespace GlassInstaller {
     }
 
     public void Run() {
-      steps = new List<(string, double, Action<Action<double>>)>();
+      steps = new List<(string Name, double Weight, Action<Action<double>> Work)>();
       steps.Add(("Verbindung prüfen", 3, Check));
       if (Mode == Mode.Remove) {
         steps.Add(("Amazon-Apps wieder einschalten", 12, Restore));
@@ -114,14 +114,14 @@ namespace GlassInstaller {
         if (Filter && Mode == Mode.Install) steps.Add(("Werbefilter einrichten", 25, AdFilter));
         steps.Add(("Lucent starten", 6, Start));
       }
-      total = steps.Sum(s => s.Item2);
+      total = steps.Sum(s => s.Weight);
       StepCount = steps.Count; clock.Start();
       try {
         for (int i = 0; i < steps.Count; i++) {
           Cancel.Token.ThrowIfCancellationRequested();
-          StepNo = i + 1; Step = steps[i].Item1; Report(0);
-          steps[i].Item3(Report);
-          before += steps[i].Item2;
+          StepNo = i + 1; Step = steps[i].Name; Report(0);
+          steps[i].Work(Report);
+          before += steps[i].Weight;
           Report(0);
         }
         Progress = 1; SecondsLeft = 0; Done = true;
