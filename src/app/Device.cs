@@ -41,9 +41,9 @@ internal static class Scanner
         var found = new ConcurrentDictionary<string, Device>();   // Schlüssel = IP
 
         status("Suche Fernseher im Netzwerk …");
-        var t1 = Task.Run(() => Ssdp(found, cancel));
-        var t2 = Task.Run(() => Sweep(found, cancel));
-        Task.WaitAll(new[] { t1, t2 }, 15000);
+        var ssdp = Task.Run(() => Ssdp(found, cancel));
+        var sweep = Task.Run(() => Sweep(found, cancel));
+        Task.WaitAll(new[] { ssdp, sweep }, 15000);
 
         // ADB-Geräte einsammeln (die sind verbindbar, auch wenn SSDP sie nicht findet)
         foreach (var line in Adb.Run("devices", 8000).Out.Split('\n').Skip(1))
@@ -176,8 +176,8 @@ internal static class Scanner
             {
                 if (a.Address.AddressFamily != AddressFamily.InterNetwork) continue;
                 var b = a.Address.GetAddressBytes();
-                bool private_ = b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168);
-                if (private_) yield return a.Address;
+                bool isPrivate = b[0] == 10 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31) || (b[0] == 192 && b[1] == 168);
+                if (isPrivate) yield return a.Address;
             }
         }
     }
@@ -252,13 +252,13 @@ internal static class Scanner
         {
             try
             {
-                var req = (System.Net.HttpWebRequest)WebRequest.Create(kv.Value);
+                var req = (HttpWebRequest)WebRequest.Create(kv.Value);
                 req.Timeout = 2500;
                 using var resp = req.GetResponse();
                 var doc = XDocument.Load(resp.GetResponseStream());
-                string Xt(string n) => doc.Descendants().FirstOrDefault(e => e.Name.LocalName == n)?.Value?.Trim() ?? "";
-                var dtype = Xt("deviceType").ToLowerInvariant();
-                var manu = Xt("manufacturer");
+                string Text(string n) => doc.Descendants().FirstOrDefault(e => e.Name.LocalName == n)?.Value?.Trim() ?? "";
+                var dtype = Text("deviceType").ToLowerInvariant();
+                var manu = Text("manufacturer");
                 bool scanTarget = dtype.Contains("mediarenderer") || dtype.Contains("dial") || dtype.Contains("tvdevice")
                                || (servers.TryGetValue(kv.Key, out var srv) && Regex.IsMatch(srv, @"(?i)tizen|webos|android|fire|roku|dial"));
                 // Router, Telefone und Audio-Geräte geben sich als MediaRenderer aus,
@@ -268,9 +268,9 @@ internal static class Scanner
                     || mm.Contains("yamaha") || mm.Contains("hp") || mm.Contains("microsoft")) scanTarget = false;
                 if (!scanTarget) return;
                 var d = found.GetOrAdd(kv.Key, _ => new Device { Id = kv.Key, Ip = kv.Key });
-                if (string.IsNullOrEmpty(d.Name)) d.Name = Xt("friendlyName");
+                if (string.IsNullOrEmpty(d.Name)) d.Name = Text("friendlyName");
                 if (string.IsNullOrEmpty(d.Maker)) d.Maker = manu;
-                if (string.IsNullOrEmpty(d.Model)) d.Model = Xt("modelName");
+                if (string.IsNullOrEmpty(d.Model)) d.Model = Text("modelName");
                 d.Os = servers.TryGetValue(kv.Key, out var s2) ? s2 ?? "" : "";
             }
             catch { }
