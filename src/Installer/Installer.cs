@@ -8,6 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 
 namespace GlassInstaller {
@@ -190,7 +191,7 @@ namespace GlassInstaller {
       Log("[" + Serial + "] install: " + r.Out);
       if (r.Out.Contains("INSTALL_FAILED_UPDATE_INCOMPATIBLE")) throw new Exception("Auf dem Fernseher ist eine Lucent-Version mit anderem Schlüssel. Erst „Entfernen“, dann neu installieren.");
       if (r.Out.Contains("INSTALL_FAILED_VERSION_DOWNGRADE")) throw new Exception("Auf dem Fernseher ist schon eine neuere Lucent-Version.");
-      if (!r.Out.Contains("Success")) throw new Exception("Installation fehlgeschlagen: " + (r.Out.Split('\n').LastOrDefault()));
+      if (!r.Out.Contains("Success")) throw new Exception("Installation fehlgeschlagen: " + r.Out.Split('\n').LastOrDefault());
     }
 
     void Content(Action<double> p) {
@@ -224,7 +225,7 @@ namespace GlassInstaller {
           using (var wc = new WebClient()) {
             wc.DownloadProgressChanged += (s, e) => p(e.ProgressPercentage / 200.0);
             var task = wc.DownloadFileTaskAsync("https://f-droid.org/repo/dnsfilter.android_1506103.apk", cache + ".part");
-            while (System.Threading.Tasks.Task.WaitAny(new[] { task }, 200) < 0) { if (Cancel.IsCancellationRequested) { wc.CancelAsync(); Cancel.Token.ThrowIfCancellationRequested(); } }
+            while (Task.WaitAny(new[] { task }, 200) < 0) { if (Cancel.IsCancellationRequested) { wc.CancelAsync(); Cancel.Token.ThrowIfCancellationRequested(); } }
             if (task.IsFaulted) throw new Exception("Werbefilter konnte nicht geladen werden (keine Internetverbindung?).");
           }
           if (Hash(cache + ".part") != AdFilterSha) { File.Delete(cache + ".part"); throw new Exception("Werbefilter-Download ist beschädigt, nicht installiert."); }

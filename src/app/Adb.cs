@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
+using System.Threading;
 
 namespace GlassInstaller;
 
@@ -11,7 +12,7 @@ internal static class Adb
     public sealed class Result { public int Code; public bool Ok => Code == 0; public string Out = ""; }
 
     public static Result Run(string args, int timeoutMs = 30000,
-        Action<string> line = null, System.Threading.CancellationToken cancel = default)
+        Action<string> line = null, CancellationToken cancel = default)
     {
         var psi = new ProcessStartInfo(Exe, args)
         {
