@@ -13,11 +13,11 @@ internal static class AdbStub
 {
     static readonly string Tvs = Environment.GetEnvironmentVariable("ADB_TVS") ?? ".";
 
-    static int Main(string[] a)
+    static int Main(string[] args)
     {
         string serial = null;
-        if (a.Length > 2 && a[0] == "-s") { serial = a[1]; a = a.Skip(2).ToArray(); }
-        switch (a.FirstOrDefault())
+        if (args.Length > 2 && args[0] == "-s") { serial = args[1]; args = args.Skip(2).ToArray(); }
+        switch (args.FirstOrDefault())
         {
             case "start-server":
                 return 0;
@@ -27,11 +27,11 @@ internal static class AdbStub
                 foreach (var s in serials)
                     if (State(s) is string st) Console.WriteLine(s + "\t" + st);
                 return 0;
-            case "connect" when a.Length > 1:
-                var ip = a[1].Split(':')[0];
+            case "connect" when args.Length > 1:
+                var ip = args[1].Split(':')[0];
                 if (!IsIp(ip) || !Directory.Exists(Path.Combine(Tvs, ip)))
                 {
-                    Console.WriteLine($"failed to connect to '{a[1]}': Connection refused");
+                    Console.WriteLine($"failed to connect to '{args[1]}': Connection refused");
                     return 1;
                 }
                 File.WriteAllText(Path.Combine(Tvs, ip, "connected"), "");
@@ -41,17 +41,17 @@ internal static class AdbStub
 
         var state = serial == null ? null : State(serial);
         if (state == null) { Console.Error.WriteLine($"error: device '{serial}' not found"); return 1; }
-        if (a.FirstOrDefault() == "get-state") { Console.WriteLine(state); return 0; }
+        if (args.FirstOrDefault() == "get-state") { Console.WriteLine(state); return 0; }
         if (state != "device") { Console.Error.WriteLine("error: device unauthorized."); return 1; }
 
-        var line = a.FirstOrDefault() switch
+        var line = args.FirstOrDefault() switch
         {
-            "shell" => Sdcard(string.Join(" ", a.Skip(1))),
-            "push" when a.Length == 3 => "_push " + Quote(a[1]) + " " + Quote(Sdcard(a[2])),
-            "install" or "uninstall" when a.Length > 1 => "_" + a[0] + " " + Quote(a.Last()),
+            "shell" => Sdcard(string.Join(" ", args.Skip(1))),
+            "push" when args.Length == 3 => "_push " + Quote(args[1]) + " " + Quote(Sdcard(args[2])),
+            "install" or "uninstall" when args.Length > 1 => "_" + args[0] + " " + Quote(args.Last()),
             _ => null,
         };
-        if (line == null) { Console.Error.WriteLine("adb: usage: unknown command " + string.Join(" ", a)); return 1; }
+        if (line == null) { Console.Error.WriteLine("adb: usage: unknown command " + string.Join(" ", args)); return 1; }
 
         string script;
         using (var r = new StreamReader(typeof(AdbStub).Assembly.GetManifestResourceStream("tv.sh"))) script = r.ReadToEnd();
